@@ -1,0 +1,45 @@
+using System.Drawing;
+
+namespace VoiceAssistantModel
+{
+    class MonitorDPIManager
+    {
+        /// <summary>
+        /// Converts device-independent units to pixels using the primary display DPI. Example: 200
+        /// at 144 DPI gives 300.
+        /// </summary>
+        public static double GetScaleValue(double originalValue)
+        {
+            double dpiValue;
+
+            using (Graphics g = Graphics.FromHwnd(System.IntPtr.Zero))
+            {
+                // 96 DPI is the 100% scale baseline, so 144 DPI gives 1.5. Only the horizontal
+                // factor is used; the Y value is computed and ignored.
+                float dpiX = g.DpiX / 96;
+                float dpiY = g.DpiY / 96;
+                dpiValue = dpiX;
+            }
+            return originalValue * dpiValue;
+
+        }
+
+        /// <summary>
+        /// Inverse of GetScaleValue: converts pixels to device-independent units. Example: 300 at
+        /// 144 DPI gives 200.
+        /// </summary>
+        public static double GetDPIValue(double originalValue)
+        {
+            double dpiValue;
+
+            using (Graphics g = Graphics.FromHwnd(System.IntPtr.Zero))
+            {
+                float dpiX = g.DpiX / 96;
+                float dpiY = g.DpiY / 96;
+                dpiValue = dpiX;
+            }
+
+            return originalValue / dpiValue;
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System.Windows.Controls;
+
+namespace VoiceAssistantModel.Views
+{
+    /// <summary>
+    /// WeatherItemView.xaml 的交互逻辑
+    /// </summary>
+    public partial class WeatherItemView : UserControl
+    {
+        /// <summary>
+        /// The markup holds a single centred TextBlock named weekday, and this class adds no logic
+        /// of its own.
+        /// </summary>
+        public WeatherItemView()
+        {
+            this.InitializeComponent();
+        }
+    }
+}
