@@ -25,11 +25,6 @@ namespace VoiceAssistantModel
     }
    
     /// <summary>
-    /// Receives the integer result code of a reported tracking event.
-    /// </summary>
-    public delegate void TRACKEVENT_CALLBACK(int errorCode);
-
-    /// <summary>
     /// None is explicitly zero, the default value, so an unset service reads as no service.
     /// </summary>
     public enum ServiceType
@@ -83,6 +78,39 @@ namespace VoiceAssistantModel
         Feedback,
 
         Bluetooth,
+    }
+
+    /// <summary>
+    /// The window that a newly opened window is placed next to.
+    /// </summary>
+    public enum OwnerType
+    {
+        Ball,
+        VoicePanel
+    }
+
+    /// <summary>
+    /// Which side of the ball a window sits on.
+    /// </summary>
+    public enum PositionRelativeToBall
+    {
+        BottomLeft,
+        BottomRight,
+        TopLeft,
+        TopRight
+    }
+
+    /// <summary>
+    /// Kinds of client that MessageAssembler names on the channel.
+    /// </summary>
+    public enum ClientType
+    {
+        Unknown,
+        VoicePanel,
+        VoicePanelLite,
+        SmartEvritra,
+        Cookbook,
+        Music
     }
 
     namespace Common

@@ -10,7 +10,6 @@ using VoiceAssistantModel.ViewModel;
 using System.Windows.Media.Animation;
 using VoiceAssistantModel.Controls;
 using VoiceAssistantModel.Common;
-using VoiceAssistantModel.AssistantSettings.View;
 using VoiceAssistantModel.Views;
 using System.Windows.Media;
 using System.Text.RegularExpressions;
@@ -650,7 +649,11 @@ namespace VoiceAssistantModel.Views
         /// </summary>
         private void ClearLastDialog()
         {
-            StackContainer.Children.Clear();
+            // Raised from the channel's thread as well as from the UI thread.
+            this.Dispatcher.Invoke(new Action(() =>
+            {
+                StackContainer.Children.Clear();
+            }));
         }
         /// <summary>
         /// 文本框输入事件
@@ -925,7 +928,10 @@ namespace VoiceAssistantModel.Views
         /// </summary>
         private void OnvoiceInput()
         {
-            StackContainer.Focus();
+            this.Dispatcher.Invoke(new Action(() =>
+            {
+                StackContainer.Focus();
+            }));
         }
         /// <summary>
         /// close the voice panel
