@@ -21,6 +21,7 @@ namespace VoiceAssistantModel
             Logger.Instance.Info("App", "OnStartup", "Begin");
             base.OnStartup(e);
             ViewModelManager.Instance.ShowVoicePanelEvent = this.ShowView;
+            // Creating the sign-in manager initialises the sign-in library.
             EvritraIDManager evritraIDManager = EvritraIDManager.Instance;
 
             ChannelClient.Instance.ChannelNotifyEvent += this.OnChannelNotify;

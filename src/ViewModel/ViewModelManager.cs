@@ -137,6 +137,9 @@ namespace VoiceAssistantModel.ViewModel
             this.MainViewModel.RecognizeString = "";
         }
 
+        /// <summary>
+        /// Dispatches a request from the service by its msg; runs on the channel's thread.
+        /// </summary>
         private void OnChannelMessage(string message, ushort serialnum)
         {
             Logger.Instance.Info("ViewModelManager", "OnChannelMessage", "Begin and message is {0}, Serialnum is {1}", message, serialnum);
@@ -180,6 +183,10 @@ namespace VoiceAssistantModel.ViewModel
             Logger.Instance.Info("ViewModelManager", "OnChannelMessage", "End");
         }
 
+        /// <summary>
+        /// wakeup opens the panel, or clears a finished conversation in the open one, and hands
+        /// it the voice input; sleep lets the panel close.
+        /// </summary>
         private void OnEngineStatus(string command)
         {
             if (command == "wakeup")
@@ -211,6 +218,10 @@ namespace VoiceAssistantModel.ViewModel
             }
         }
 
+        /// <summary>
+        /// Builds the view model of a domain operation and shows it when it parses: in the open
+        /// panel, or in a panel opened for it.
+        /// </summary>
         private void OnOperation(string service, string command, string content, string finish, ushort serialnum)
         {
             ViewModelBase viewModel = null;
