@@ -59,9 +59,10 @@ namespace VoiceAssistantModel.Common
             {
                 using (RegistryKey software = OpenUserGuideKey(false))
                 {
-                    if (software != null && software.GetValue(key) != null)
+                    object value = software == null ? null : software.GetValue(key);
+                    if (value != null)
                     {
-                        registryValue = software.GetValue(key).ToString();
+                        registryValue = value.ToString();
                     }
                 }
             }
