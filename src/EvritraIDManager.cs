@@ -431,9 +431,7 @@ Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "Begin", n
                         loginOptions.Portal = 0;
                         loginOptions.LoginTxt = "您好，您需要登陆示例账号来激活语音功能。";
                         loginOptions.RealmImg = "1";
-                        System.Windows.Window mainWindow = System.Windows.Application.Current.MainWindow;
-                        // The sign-in window is opened with no parent window handle; mainWindow is
-                        // read but not passed.
+                        // The sign-in window is opened with no parent window handle.
                         IntPtr parentWindow = IntPtr.Zero;
                         // This runs on the query thread from InitEvritraID, so the sign-in window
                         // is opened from that thread and not from the UI thread.

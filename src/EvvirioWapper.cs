@@ -169,7 +169,7 @@ namespace VoiceAssistantModel
             // The unmanaged copy of the config lives only for the initialize2 call and is freed
             // right after, so the native side must copy what it keeps.
             IntPtr ptrConf = (IntPtr)Marshal.AllocHGlobal(Marshal.SizeOf(typeof(EVVIRIO_CONFIG)));
-            Marshal.StructureToPtr(config, ptrConf, true);
+            Marshal.StructureToPtr(config, ptrConf, false);
 
             // The returned code is not checked; uploads are gated only by IsEnable.
             hresult = EvvirioWapper.initialize2(IntPtr.Zero, ptrConf);
