@@ -122,10 +122,11 @@ namespace VoiceAssistantModel
                         }
                         
 
-                        RegisterClient();
-
-                        Logger.Instance.Info("ChannelClient", "StartChannel", " end and result is true");
-                        return true;
+                        if (RegisterClient())
+                        {
+                            Logger.Instance.Info("ChannelClient", "StartChannel", " end and result is true");
+                            return true;
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -173,39 +174,45 @@ namespace VoiceAssistantModel
 
                     ushort serial = PushCallback((reason, response) =>
                     {
-                        if (reason == MsgFinishReason.Complete)
+                        try
                         {
-                            JObject response_json = JObject.Parse(response);
-                            string msg = response_json["msg"].ToString();
-                            string command = response_json["command"].ToString();
-                            string action = response_json["action"].ToString();
-                            if (msg.Equals("connect") && command.Equals("register")
-                                && action.Equals("response") && response_json["content"] != null)
+                            if (reason == MsgFinishReason.Complete)
                             {
-                                if (response_json["content"]["result"].ToString().Equals("success"))
+                                JObject response_json = JObject.Parse(response);
+                                string msg = response_json["msg"].ToString();
+                                string command = response_json["command"].ToString();
+                                string action = response_json["action"].ToString();
+                                if (msg.Equals("connect") && command.Equals("register")
+                                    && action.Equals("response") && response_json["content"] != null)
                                 {
-                                    _channelState = ChannelState.Registered;
-                                    if (ChannelNotifyEvent != null)
+                                    if (response_json["content"]["result"].ToString().Equals("success"))
                                     {
-                                        ChannelNotifyEvent(_channelState, response);
-                                    }
+                                        _channelState = ChannelState.Registered;
+                                        if (ChannelNotifyEvent != null)
+                                        {
+                                            ChannelNotifyEvent(_channelState, response);
+                                        }
                                     
-                                    ret = true;
-                                }
-                                else
-                                {
-                                    _channelState = ChannelState.Disconnect;
-                                    if (ChannelNotifyEvent != null)
-                                    {
-                                        ChannelNotifyEvent(_channelState, response);
-
+                                        ret = true;
                                     }
-                                    ret = true;
-                                }
-                            }
+                                    else
+                                    {
+                                        _channelState = ChannelState.Disconnect;
+                                        if (ChannelNotifyEvent != null)
+                                        {
+                                            ChannelNotifyEvent(_channelState, response);
 
+                                        }
+                                        ret = false;
+                                    }
+                                }
+
+                            }
                         }
-                        autoEvent.Set();
+                        finally
+                        {
+                            autoEvent.Set();
+                        }
                     });
 
                     byte type = 0;
@@ -456,7 +463,7 @@ namespace VoiceAssistantModel
                 {
                     if (ChannelNotifyEvent != null)
                     {
-                        ChannelNotifyEvent(ChannelState.Connected, null);
+                        ChannelNotifyEvent(_channelState, null);
                     }
 
                     return true;

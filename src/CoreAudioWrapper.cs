@@ -274,6 +274,7 @@ namespace VoiceAssistantModel
 
             float level;
             volume.GetMasterVolume(out level);
+            Marshal.ReleaseComObject(volume);
 
             return level * 100;
         }
@@ -287,6 +288,7 @@ namespace VoiceAssistantModel
 
             Guid guid = Guid.Empty;
             volume.SetMasterVolume(level / 100, ref guid);
+            Marshal.ReleaseComObject(volume);
         }
 
         // Returns the mute state of the application
@@ -298,6 +300,7 @@ namespace VoiceAssistantModel
 
             bool mute;
             volume.GetMute(out mute);
+            Marshal.ReleaseComObject(volume);
             return mute;
         }
 
@@ -312,6 +315,7 @@ namespace VoiceAssistantModel
 
             Guid guid = Guid.Empty;
             volume.SetMute(mute, ref guid);
+            Marshal.ReleaseComObject(volume);
         }
 
         // Returns the volume of device in percent
@@ -323,6 +327,7 @@ namespace VoiceAssistantModel
 
             float level = -1f;
             endPointVolume.GetMasterVolumeLevelScalar(ref level);
+            Marshal.ReleaseComObject(endPointVolume);
             return (int)((level + 0.001) * 100);
         }
 
@@ -339,6 +344,7 @@ namespace VoiceAssistantModel
                 level = 0;
 
             endPointVolume.SetMasterVolumeLevelScalar(((float)level) / 100.0f, Guid.Empty);
+            Marshal.ReleaseComObject(endPointVolume);
         }
 
         /// <summary>
@@ -353,6 +359,7 @@ namespace VoiceAssistantModel
 
             float level = -1f;
             endPointVolume.GetMasterVolumeLevelScalar(ref level);
+            Marshal.ReleaseComObject(endPointVolume);
             return (int)((level + 0.001) * 100);
         }
 
@@ -369,6 +376,7 @@ namespace VoiceAssistantModel
                 level = 0;
 
             endPointVolume.SetMasterVolumeLevelScalar(((float)level) / 100.0f, Guid.Empty);
+            Marshal.ReleaseComObject(endPointVolume);
         }
 
         /// <summary>
@@ -383,6 +391,7 @@ namespace VoiceAssistantModel
 
             int mute = 0;
             endPointVolume.GetMute(ref mute);
+            Marshal.ReleaseComObject(endPointVolume);
             if (mute == 0)
                 return false;
 
@@ -408,7 +417,7 @@ namespace VoiceAssistantModel
                     endPointVolume.SetMute(0, ref guid);
                 }
 
-                // Only this endpoint method releases the volume object after use.
+                // Each endpoint method releases the volume object after use.
                 Marshal.ReleaseComObject(endPointVolume);
             }
         }

@@ -96,11 +96,12 @@ namespace VoiceAssistantModel
 
             try 
             {
-                ICryptoTransform cryptTransform = aesManage.CreateDecryptor();
-                byte[] decryptBytes = cryptTransform.TransformFinalBlock(data, 0, length);
-                cryptTransform.Dispose();
+                using (ICryptoTransform cryptTransform = aesManage.CreateDecryptor())
+                {
+                    byte[] decryptBytes = cryptTransform.TransformFinalBlock(data, 0, length);
 
-                return decryptBytes;
+                    return decryptBytes;
+                }
             }
             catch (Exception ee)
             {

@@ -309,8 +309,8 @@ Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "Begin", n
             loginOptions_SDK.preserve1 = loginOptions.preserve1;
             loginOptions_SDK.preserve2 = loginOptions.preserve2;
             loginOptions_SDK.preserve3 = loginOptions.preserve3;
-            // The option strings are copied into BSTRs that are not freed here; only the struct
-            // block is released once the native call returns.
+            // The option strings are copied into BSTRs that are freed with the struct block once
+            // the native call returns.
             IntPtr intPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(LoginOptions_SDK)));
             // Passing true for fDeleteOld asks the marshaller to free fields of a structure
             // already at that address, but the memory from AllocHGlobal has just been allocated
@@ -318,6 +318,12 @@ Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "Begin", n
             Marshal.StructureToPtr(loginOptions_SDK, intPtr, true);
             int result = EvritraIDManager.LoginByGroup("pcassistant.example", parentWindow, this.LoginCallback, intPtr);
             Marshal.FreeHGlobal(intPtr);
+            foreach (IntPtr bstr in new IntPtr[] { loginOptions_SDK.CustomPhotoFullPath, loginOptions_SDK.LoginTxt, loginOptions_SDK.RealmImg,
+                loginOptions_SDK.MainColor, loginOptions_SDK.Hideqq, loginOptions_SDK.Hidesina, loginOptions_SDK.UserType,
+                loginOptions_SDK.UAgreementTxt, loginOptions_SDK.UAgreementUrl })
+            {
+                Marshal.FreeBSTR(bstr);
+            }
             return result;
         }
 

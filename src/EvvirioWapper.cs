@@ -173,6 +173,7 @@ namespace VoiceAssistantModel
 
             // The returned code is not checked; uploads are gated only by IsEnable.
             hresult = EvvirioWapper.initialize2(IntPtr.Zero, ptrConf);
+            Marshal.DestroyStructure(ptrConf, typeof(EVVIRIO_CONFIG));
             Marshal.FreeHGlobal(ptrConf);
 
             // Reads the user's participation setting once here; later changes take effect only
@@ -207,7 +208,7 @@ namespace VoiceAssistantModel
             ParamPair[] pair = new ParamPair[count];
             for (int i = 0; i < count; i++)
             {
-                // BSTRs allocated here are not freed after the call, only the pair array is.
+                // BSTRs allocated here are freed after the call, with the pair array.
                 IntPtr key = Marshal.StringToBSTR(listParams[i].Item1);
                 IntPtr value = Marshal.StringToBSTR(listParams[i].Item2);
                 pair[i].Key = key;
@@ -225,6 +226,11 @@ namespace VoiceAssistantModel
 
             var ret = EvvirioWapper.TrackEvent2(sCategory, sAction, "version", _label, count, pPair);
             Marshal.FreeHGlobal(pPair);
+            for (int i = 0; i < count; i++)
+            {
+                Marshal.FreeBSTR(pair[i].Key);
+                Marshal.FreeBSTR(pair[i].Value);
+            }
             return ret;
         }
         /// <summary>
@@ -264,6 +270,8 @@ namespace VoiceAssistantModel
 
             var ret = EvvirioWapper.TrackEvent2(sCategory, sAction, "version", _label, 1, pPair);
             Marshal.FreeHGlobal(pPair);
+            Marshal.FreeBSTR(pair.Key);
+            Marshal.FreeBSTR(pair.Value);
             return ret;
         }
 
@@ -304,9 +312,14 @@ namespace VoiceAssistantModel
                 count,
                 pPair,
                 listener);
-            // The pair block is freed as soon as the call returns, so the native side must not
-            // read it from the callback.
+            // The pair block and its strings are freed as soon as the call returns, so the native
+            // side must not read them from the callback.
             Marshal.FreeHGlobal(pPair);
+            for (int i = 0; i < count; i++)
+            {
+                Marshal.FreeBSTR(pair[i].Key);
+                Marshal.FreeBSTR(pair[i].Value);
+            }
             return ret;
         }
 
@@ -335,6 +348,7 @@ namespace VoiceAssistantModel
                             IsEnable = false;
                         }
                     }
+                    key.Close();
                 }
 
                 Logger.Instance.Info(GetType().Name, "RefreshUploadSwitch", String.Format("get participation key return {0}, IsEnable {1}", participate, IsEnable));

@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+
 namespace VoiceAssistantModel
 {
     public class StatusContent
@@ -88,7 +90,7 @@ namespace VoiceAssistantModel
             string content = "{ \"msg\":\"operation\",\"service\":\"dialog\",\"command\":\"add_dialog\", \"content\": {";
             string type = isASR ? "asr" : "common";
             content += string.Format("\"type\":\"{0}\",", type);
-            content += string.Format("\"text\":\"{0}\" }} }}", text);
+            content += string.Format("\"text\":{0} }} }}", JsonConvert.ToString(text));
 
             return content;
         }

@@ -36,6 +36,9 @@ namespace VoiceAssistantModel
             IntPtr hKey
             );
 
+        [DllImport("Advapi32.dll", SetLastError = true, EntryPoint = "RegCloseKey")]
+        static extern int RegCloseKey(IntPtr hKey);
+
         [DllImport("Advapi32.dll", SetLastError = true, CharSet = CharSet.Auto, EntryPoint = "RegQueryValueEx")]
         static extern int RegQueryValueEx(
             IntPtr hKey,
@@ -96,6 +99,7 @@ namespace VoiceAssistantModel
 
             // Standard error is redirected but never read; only standard output is consumed here.
             response = p.StandardOutput.ReadToEnd();
+            p.Dispose();
             stopwatch.Stop();
             Console.WriteLine($"Bluetooth operation used {stopwatch.Elapsed.Seconds}:{stopwatch.Elapsed.Milliseconds}");
             return response.Contains("Allowed");
@@ -150,15 +154,14 @@ namespace VoiceAssistantModel
 
                 IntPtr ptr = new IntPtr();
 
-                // The registry reads run only when disabling redirection succeeds; otherwise the
-                // blank buffer comes back as "".
-                if (Wow64DisableWow64FsRedirection(ref ptr))
-                {
-                    RegOpenKeyEx(parentKey, subKeyName, 0, flags, out phkResult);
-                    RegDisableReflectionKey(phkResult);
-                    RegQueryValueEx(phkResult, keyName, 0, out type, outString, ref outStringSize);
-                    RegEnableReflectionKey(phkResult);
-                }
+                // The registry reads run whether or not redirection can be disabled, as on 32-bit
+                // Windows; KEY_WOW64_64KEY alone picks the 64-bit view.
+                Wow64DisableWow64FsRedirection(ref ptr);
+                RegOpenKeyEx(parentKey, subKeyName, 0, flags, out phkResult);
+                RegDisableReflectionKey(phkResult);
+                RegQueryValueEx(phkResult, keyName, 0, out type, outString, ref outStringSize);
+                RegEnableReflectionKey(phkResult);
+                RegCloseKey(phkResult);
                 Wow64RevertWow64FsRedirection(ptr);
                 return outString.ToString().Trim();
             }

@@ -72,9 +72,9 @@ namespace VoiceAssistantModel.ViewModel
 
         public string TempRange
         {
-            // Reads only WeatherForecast[0], so it throws once a parse leaves the collection
+            // Reads only WeatherForecast[0], and is empty once a parse leaves the collection
             // empty; its change is raised only when the whole collection is replaced.
-            get { return string.Format("{0}℃ ~ {1}℃", WeatherForecast[0].HighTem, WeatherForecast[0].LowTem); }
+            get { return WeatherForecast.Count == 0 ? "" : string.Format("{0}℃ ~ {1}℃", WeatherForecast[0].HighTem, WeatherForecast[0].LowTem); }
         }
 
         public string City

@@ -135,15 +135,19 @@ namespace VoiceAssistantModel.Views
         private void TriggerSelected(object sender, SelectionChangedEventArgs e)
         {
             Logger.Instance.Info("SettingWindow", "TriggerSelected", "Begin");
-            // Unlike VoiceSelected, this handler has no try/catch, so any exception from the calls
-            // below escapes the event.
-            _viewModel.SendSetRequest(SettingItems.TriggerWord, this.TriggerWordsList.SelectedItem);
+            try
+            {
+                _viewModel.SendSetRequest(SettingItems.TriggerWord, this.TriggerWordsList.SelectedItem);
 
 
-            // The value tracked here is read from SpeakersList, not TriggerWordsList.
-            EvvirioWapper.Instance.Track("Voice",
-                "VoiceSettings", new Tuple<string, string>("TriggerWord", ((Speaker)this.SpeakersList.SelectedItem).id)
-                );
+                EvvirioWapper.Instance.Track("Voice",
+                    "VoiceSettings", new Tuple<string, string>("TriggerWord", ((VoiceAssistantModel.ViewModel.Setting.Trigger)this.TriggerWordsList.SelectedItem).id)
+                    );
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error("SettingWindow", "TriggerSelected", "Failed for {0}", ex.Message);
+            }
             Logger.Instance.Info("SettingWindow", "TriggerSelected", "End");
         }
 

@@ -487,6 +487,7 @@ namespace VoiceAssistantModel.Views
                 {
                     registryValue = software.GetValue(key).ToString();
                 }
+                software?.Close();
             }
             catch (Exception ex)
             {

@@ -35,6 +35,11 @@ namespace VoiceService
         /// </summary>
         public event Action<PackageType, ushort, string> MessageReceived;
 
+        /// <summary>
+        /// The answer to a client's register request: a success unless set otherwise.
+        /// </summary>
+        public string RegisterReply { get; set; } = MessageAssembler.RegisterResponse(true, 0);
+
         public ServiceChannel(int port)
         {
             this._listener = new TcpListener(IPAddress.Loopback, port);
@@ -156,7 +161,7 @@ namespace VoiceService
                     JObject json = JObject.Parse(message);
                     if ((string)json["msg"] == "connect" && (string)json["command"] == "register")
                     {
-                        this.SendResponse(MessageAssembler.RegisterResponse(true, 0), serialnum);
+                        this.SendResponse(this.RegisterReply, serialnum);
                     }
                     else if (this.MessageReceived != null)
                     {

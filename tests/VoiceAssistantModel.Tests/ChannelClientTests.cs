@@ -1,5 +1,7 @@
 using System.Threading;
+using System.Threading.Tasks;
 using VoiceAssistantModel;
+using VoiceService;
 using Xunit;
 
 namespace VoiceAssistantModel.Tests
@@ -24,6 +26,75 @@ namespace VoiceAssistantModel.Tests
             Assert.True(ChannelClient.Instance.StartChannel("floatingpoint", "floatingpoint", "127.0.0.1", this._fixture.Service.Port));
 
             Assert.Equal(ChannelState.Registered, ChannelClient.Instance.State);
+        }
+
+        /// <summary>
+        /// A handler that sets the event when the channel reports Disconnect.
+        /// </summary>
+        private static ChannelStateEventHandle SetOnDisconnect(ManualResetEventSlim disconnected)
+        {
+            return (state, content) =>
+            {
+                if (state == ChannelState.Disconnect)
+                {
+                    disconnected.Set();
+                }
+            };
+        }
+
+        /// <summary>
+        /// Drops the stand-in's client and starts the channel against the peer; StartChannel must
+        /// come back within five seconds.
+        /// </summary>
+        private bool StartAgainst(ServiceChannel peer)
+        {
+            this._fixture.Service.CloseClient();
+            Assert.True(SpinWait.SpinUntil(() => ChannelClient.Instance.State == ChannelState.Disconnect, 5000));
+            peer.Start();
+            Task<bool> start = Task.Run(() => ChannelClient.Instance.StartChannel("floatingpoint", "floatingpoint", "127.0.0.1", peer.Port));
+            Assert.True(start.Wait(5000), "StartChannel did not return");
+            return start.Result;
+        }
+
+        [Fact]
+        public void RejectedRegistrationFailsTheStartAndTheSend()
+        {
+            ServiceChannel rejecting = new ServiceChannel(0) { RegisterReply = MessageAssembler.RegisterResponse(false, 1) };
+            ManualResetEventSlim disconnected = new ManualResetEventSlim();
+            ChannelStateEventHandle handler = SetOnDisconnect(disconnected);
+            try
+            {
+                Assert.False(this.StartAgainst(rejecting));
+                Assert.Equal(ChannelState.Disconnect, ChannelClient.Instance.State);
+                // Sending registers again, and is refused again.
+                Assert.False(ChannelClient.Instance.SendMessage("{\"msg\":\"ping\"}"));
+            }
+            finally
+            {
+                ChannelClient.Instance.ChannelNotifyEvent += handler;
+                rejecting.Stop();
+                disconnected.Wait(5000);
+                ChannelClient.Instance.ChannelNotifyEvent -= handler;
+            }
+        }
+
+        [Fact]
+        public void RegisterReplyWithoutActionFailsTheStart()
+        {
+            ServiceChannel peer = new ServiceChannel(0) { RegisterReply = "{\"msg\":\"connect\",\"command\":\"register\",\"content\":{\"result\":\"success\"}}" };
+            ManualResetEventSlim disconnected = new ManualResetEventSlim();
+            ChannelStateEventHandle handler = SetOnDisconnect(disconnected);
+            ChannelClient.Instance.ChannelNotifyEvent += handler;
+            try
+            {
+                Assert.False(this.StartAgainst(peer));
+                Assert.True(disconnected.Wait(5000));
+            }
+            finally
+            {
+                ChannelClient.Instance.ChannelNotifyEvent -= handler;
+                peer.Stop();
+            }
         }
 
         [Fact]
@@ -105,13 +176,7 @@ namespace VoiceAssistantModel.Tests
         public void ServiceClosingReportsDisconnect()
         {
             ManualResetEventSlim disconnected = new ManualResetEventSlim();
-            ChannelStateEventHandle handler = (state, content) =>
-            {
-                if (state == ChannelState.Disconnect)
-                {
-                    disconnected.Set();
-                }
-            };
+            ChannelStateEventHandle handler = SetOnDisconnect(disconnected);
             ChannelClient.Instance.ChannelNotifyEvent += handler;
             try
             {

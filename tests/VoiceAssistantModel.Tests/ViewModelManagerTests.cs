@@ -166,6 +166,12 @@ namespace VoiceAssistantModel.Tests
                 Assert.Equal(DialogType.Response, dialog.DialogType);
                 Assert.Equal("我在听", dialog.ResponseString);
                 Assert.Null(addedFinish);
+
+                added.Reset();
+                this._fixture.Service.SendRequest(MessageAssembler.AddDialog("他说\"打开C:\\音乐\"\n"));
+
+                Assert.True(added.Wait(5000));
+                Assert.Equal("他说\"打开C:\\音乐\"\n", addedViewModel.ResponseString);
             }
             finally
             {
