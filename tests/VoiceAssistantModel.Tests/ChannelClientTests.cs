@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using System.Threading.Tasks;
 using VoiceAssistantModel;
@@ -17,11 +18,35 @@ namespace VoiceAssistantModel.Tests
             this._fixture.Reset();
         }
 
+        /// <summary>
+        /// Runs drop, which ends the channel's connection, and waits until the channel reports it.
+        /// </summary>
+        private static void Disconnect(Action drop)
+        {
+            ManualResetEventSlim disconnected = new ManualResetEventSlim();
+            ChannelStateEventHandle handler = (state, content) =>
+            {
+                if (state == ChannelState.Disconnect)
+                {
+                    disconnected.Set();
+                }
+            };
+            ChannelClient.Instance.ChannelNotifyEvent += handler;
+            try
+            {
+                drop();
+                Assert.True(disconnected.Wait(5000));
+            }
+            finally
+            {
+                ChannelClient.Instance.ChannelNotifyEvent -= handler;
+            }
+        }
+
         [Fact]
         public void StartChannelRegistersWithTheService()
         {
-            this._fixture.Service.CloseClient();
-            Assert.True(SpinWait.SpinUntil(() => ChannelClient.Instance.State == ChannelState.Disconnect, 5000));
+            Disconnect(this._fixture.Service.CloseClient);
 
             Assert.True(ChannelClient.Instance.StartChannel("floatingpoint", "floatingpoint", "127.0.0.1", this._fixture.Service.Port));
 
@@ -29,27 +54,10 @@ namespace VoiceAssistantModel.Tests
         }
 
         /// <summary>
-        /// A handler that sets the event when the channel reports Disconnect.
+        /// Starts the channel against the peer; StartChannel must come back within five seconds.
         /// </summary>
-        private static ChannelStateEventHandle SetOnDisconnect(ManualResetEventSlim disconnected)
+        private static bool StartAgainst(ServiceChannel peer)
         {
-            return (state, content) =>
-            {
-                if (state == ChannelState.Disconnect)
-                {
-                    disconnected.Set();
-                }
-            };
-        }
-
-        /// <summary>
-        /// Drops the stand-in's client and starts the channel against the peer; StartChannel must
-        /// come back within five seconds.
-        /// </summary>
-        private bool StartAgainst(ServiceChannel peer)
-        {
-            this._fixture.Service.CloseClient();
-            Assert.True(SpinWait.SpinUntil(() => ChannelClient.Instance.State == ChannelState.Disconnect, 5000));
             peer.Start();
             Task<bool> start = Task.Run(() => ChannelClient.Instance.StartChannel("floatingpoint", "floatingpoint", "127.0.0.1", peer.Port));
             Assert.True(start.Wait(5000), "StartChannel did not return");
@@ -60,21 +68,17 @@ namespace VoiceAssistantModel.Tests
         public void RejectedRegistrationFailsTheStartAndTheSend()
         {
             ServiceChannel rejecting = new ServiceChannel(0) { RegisterReply = MessageAssembler.RegisterResponse(false, 1) };
-            ManualResetEventSlim disconnected = new ManualResetEventSlim();
-            ChannelStateEventHandle handler = SetOnDisconnect(disconnected);
+            Disconnect(this._fixture.Service.CloseClient);
             try
             {
-                Assert.False(this.StartAgainst(rejecting));
+                Assert.False(StartAgainst(rejecting));
                 Assert.Equal(ChannelState.Disconnect, ChannelClient.Instance.State);
                 // Sending registers again, and is refused again.
                 Assert.False(ChannelClient.Instance.SendMessage("{\"msg\":\"ping\"}"));
             }
             finally
             {
-                ChannelClient.Instance.ChannelNotifyEvent += handler;
-                rejecting.Stop();
-                disconnected.Wait(5000);
-                ChannelClient.Instance.ChannelNotifyEvent -= handler;
+                Disconnect(rejecting.Stop);
             }
         }
 
@@ -82,17 +86,14 @@ namespace VoiceAssistantModel.Tests
         public void RegisterReplyWithoutActionFailsTheStart()
         {
             ServiceChannel peer = new ServiceChannel(0) { RegisterReply = "{\"msg\":\"connect\",\"command\":\"register\",\"content\":{\"result\":\"success\"}}" };
-            ManualResetEventSlim disconnected = new ManualResetEventSlim();
-            ChannelStateEventHandle handler = SetOnDisconnect(disconnected);
-            ChannelClient.Instance.ChannelNotifyEvent += handler;
+            Disconnect(this._fixture.Service.CloseClient);
             try
             {
-                Assert.False(this.StartAgainst(peer));
-                Assert.True(disconnected.Wait(5000));
+                // The reply that cannot be read ends the connection.
+                Disconnect(() => Assert.False(StartAgainst(peer)));
             }
             finally
             {
-                ChannelClient.Instance.ChannelNotifyEvent -= handler;
                 peer.Stop();
             }
         }
@@ -175,20 +176,9 @@ namespace VoiceAssistantModel.Tests
         [Fact]
         public void ServiceClosingReportsDisconnect()
         {
-            ManualResetEventSlim disconnected = new ManualResetEventSlim();
-            ChannelStateEventHandle handler = SetOnDisconnect(disconnected);
-            ChannelClient.Instance.ChannelNotifyEvent += handler;
-            try
-            {
-                this._fixture.Service.CloseClient();
+            Disconnect(this._fixture.Service.CloseClient);
 
-                Assert.True(disconnected.Wait(5000));
-                Assert.Equal(ChannelState.Disconnect, ChannelClient.Instance.State);
-            }
-            finally
-            {
-                ChannelClient.Instance.ChannelNotifyEvent -= handler;
-            }
+            Assert.Equal(ChannelState.Disconnect, ChannelClient.Instance.State);
         }
     }
 }
