@@ -123,17 +123,17 @@ namespace VoiceAssistantModel
 
         private EvritraIDManager()
         {
-            Logger.Instance.Info("EvritraIDManager", "EvritraIDManager", "Begin", new object[0]);
+            Logger.Instance.Info("EvritraIDManager", "EvritraIDManager", "Begin");
             // Init and the first status query are queued to the WPF dispatcher, so construction
             // returns before sign-in state is known; LoginStatus keeps its default value until the
             // background thread in InitEvritraID sets it.
-            System.Windows.Application.Current.Dispatcher.BeginInvoke((Delegate)(Action)delegate
+            System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)delegate
             {
                 try
                 {
-                	// These two assignments are overwritten by the lambdas below; either form
-                	// routes to the same handlers.
-                	this.LoginCallback = this.LoginCallbackHandler;
+                    // These two assignments are overwritten by the lambdas below; either form
+                    // routes to the same handlers.
+                    this.LoginCallback = this.LoginCallbackHandler;
                     this.LogoutCallback = this.LogoutCallbackHandler;
                     // The native library keeps these delegates as raw function pointers, so they
                     // are stored in fields on this long-lived singleton; a delegate held only by a
@@ -154,18 +154,15 @@ namespace VoiceAssistantModel
                 }
                 catch (Exception ex)
                 {
-                    Logger.Instance.Error("EvritraIDManager", "EvritraIDManager", "failed for {0}", new object[]
-                    {
-                        ex.Message
-                    });
+                    Logger.Instance.Error("EvritraIDManager", "EvritraIDManager", "failed for {0}", ex.Message);
                 }
-            }, new object[0]);
-            Logger.Instance.Info("EvritraIDManager", "EvritraIDManager", "End", new object[0]);
+            });
+            Logger.Instance.Info("EvritraIDManager", "EvritraIDManager", "End");
         }
 
-private void GetEvritraUserHeaderImage()
-{
-Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "Begin", new object[0]);
+        private void GetEvritraUserHeaderImage()
+        {
+            Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "Begin");
             try
             {
                 string url = "https://privilege.example/pc/login";
@@ -195,27 +192,21 @@ Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "Begin", n
             }
             catch (Exception ex)
             {
-                Logger.Instance.Error("EvritraIDManager", "GetEvritraUserHeaderImage", "Failed for {0}", new object[]
-                {
-                    ex.Message
-                });
+                Logger.Instance.Error("EvritraIDManager", "GetEvritraUserHeaderImage", "Failed for {0}", ex.Message);
             }
-            Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "End", new object[0]);
+            Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "End");
         }
 
 
         private void LoginCallbackHandler(string st, int errorCode)
         {
-            Logger.Instance.Info("EvritraIDManager", "LoginCallbackHandler", "Begin.", new object[0]);
+            Logger.Instance.Info("EvritraIDManager", "LoginCallbackHandler", "Begin.");
             // In this callback an errorCode of 1 means success and 0 means failure, the reverse of
             // the logout callback; any other value is ignored apart from the log lines.
             if (errorCode == 0)
             {
                 string lastError = this.GetLastError();
-                Logger.Instance.Error("EvritraIDManager", "LoginCallbackHandler", "Failed for {0}", new object[]
-                {
-                    lastError
-                });
+                Logger.Instance.Error("EvritraIDManager", "LoginCallbackHandler", "Failed for {0}", lastError);
             }
             else if (errorCode == 1)
             {
@@ -233,18 +224,15 @@ Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "Begin", n
                 }
                 catch (Exception ex)
                 {
-                    Logger.Instance.Error("EvritraIDManager", "LoginCallbackHandler", "Failed for {0}", new object[]
-                    {
-                        ex.Message
-                    });
+                    Logger.Instance.Error("EvritraIDManager", "LoginCallbackHandler", "Failed for {0}", ex.Message);
                 }
             }
-            Logger.Instance.Info("EvritraIDManager", "LoginCallbackHandler", "End.", new object[0]);
+            Logger.Instance.Info("EvritraIDManager", "LoginCallbackHandler", "End.");
         }
 
         private void LogoutCallbackHandler(int errorCode)
         {
-            Logger.Instance.Info("EvritraIDManager", "LogoutCallbackHandler", "Begin.", new object[0]);
+            Logger.Instance.Info("EvritraIDManager", "LogoutCallbackHandler", "Begin.");
             // Here 0 means a successful logout and any other value is treated as a failure.
             if (errorCode == 0)
             {
@@ -263,12 +251,9 @@ Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "Begin", n
             else
             {
                 string lastError = this.GetLastError();
-                Logger.Instance.Error("EvritraIDManager", "LogoutCallbackHandler", "Failed for {0}", new object[]
-                {
-                    lastError
-                });
+                Logger.Instance.Error("EvritraIDManager", "LogoutCallbackHandler", "Failed for {0}", lastError);
             }
-            Logger.Instance.Info("EvritraIDManager", "LogoutCallbackHandler", "End.", new object[0]);
+            Logger.Instance.Info("EvritraIDManager", "LogoutCallbackHandler", "End.");
         }
 
         public string GetLastError()
@@ -337,7 +322,7 @@ Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "Begin", n
             }
             catch (Exception ex)
             {
-                Logger.Instance.Error("EvritraIDManager", "GetSTByGroup", ex.Message, new object[0]);
+                Logger.Instance.Error("EvritraIDManager", "GetSTByGroup", ex.Message);
             }
             return "";
         }
@@ -364,19 +349,19 @@ Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "Begin", n
         /// </summary>
         private void InitEvritraID(Action callback)
         {
-            Logger.Instance.Info("EvritraIDManager", "InitEvritraID", "Begin", new object[0]);
+            Logger.Instance.Info("EvritraIDManager", "InitEvritraID", "Begin");
             try
             {
                 Thread thread = new Thread(delegate()
                 {
-                    int num = EvritraIDManager.GetLoginStatusByGroup("pcassistant.example");
+                    int status = EvritraIDManager.GetLoginStatusByGroup("pcassistant.example");
                     // A status other than 0 or 1 leaves LoginStatus and the user details as they
                     // were.
-                    if (num == EvritraIDManager.User_Offline)
+                    if (status == EvritraIDManager.User_Offline)
                     {
                         LoginStatus = EvritraIDLoginStatus.OFFLINE;
                     }
-                    else if (num == EvritraIDManager.User_Online)
+                    else if (status == EvritraIDManager.User_Online)
                     {
                         LoginStatus = EvritraIDLoginStatus.ONLINE;
                         this.UserName = this.GetUserNameByGroup();
@@ -395,12 +380,9 @@ Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "Begin", n
             }
             catch (Exception ex)
             {
-                Logger.Instance.Error("EvritraIDManager", "InitEvritraID", "Failed for {0}", new object[]
-                {
-                    ex.Message
-                });
+                Logger.Instance.Error("EvritraIDManager", "InitEvritraID", "Failed for {0}", ex.Message);
             }
-            Logger.Instance.Info("EvritraIDManager", "InitEvritraID", "End", new object[0]);
+            Logger.Instance.Info("EvritraIDManager", "InitEvritraID", "End");
         }
 
         /// <summary>
@@ -420,7 +402,7 @@ Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "Begin", n
         /// </summary>
         internal void QueryEvritraIDInfo(string content)
         {
-            Logger.Instance.Info("EvritraIDManager", "QueryEvritraIDInfo", "Start.", new object[0]);
+            Logger.Instance.Info("EvritraIDManager", "QueryEvritraIDInfo", "Start.");
             Action callback = delegate()
             {
                 if (LoginStatus != EvritraIDLoginStatus.ONLINE)
@@ -429,9 +411,9 @@ Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "Begin", n
                     // A missing showlidwindow key counts as false, and so does any value that
                     // bool.TryParse cannot read.
                     string value = (jObject["showlidwindow"]==null)?"false": jObject["showlidwindow"].ToString();
-                    bool flag = false;
-                    bool.TryParse(value, out flag);
-                    if (flag)
+                    bool showLoginWindow = false;
+                    bool.TryParse(value, out showLoginWindow);
+                    if (showLoginWindow)
                     {
                         LoginOptions loginOptions = default(LoginOptions);
                         loginOptions.Portal = 0;
@@ -446,11 +428,11 @@ Logger.Instance.Info("EvritraIDManager", "GetEvritraUserHeaderImage", "Begin", n
                 }
                 else
                 {
-                	ViewModelManager.Instance.SendEvritraIDInfoToService(UserId, ST);
+                    ViewModelManager.Instance.SendEvritraIDInfoToService(UserId, ST);
                 }
             };
             InitEvritraID(callback);
-            Logger.Instance.Info("EvritraIDManager", "QueryEvritraIDInfo", "End.", new object[0]);
+            Logger.Instance.Info("EvritraIDManager", "QueryEvritraIDInfo", "End.");
         }
     }
 }
