@@ -3,7 +3,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using VoiceAssistantModel;
-using System.Diagnostics;
 
 namespace VoiceAssistantModel
 {
@@ -36,7 +35,7 @@ namespace VoiceAssistantModel
         {
             // Percent to the 0.0 to 1.0 scalar that ISimpleAudioVolume expects, e.g. 5 becomes
             // 0.05. Values outside 0 to 100 are passed on unclamped.
-            float volf = ((float)vol) / ((float)100);
+            float volf = vol / 100f;
 
             try
             {
@@ -83,8 +82,6 @@ namespace VoiceAssistantModel
                 // A count of zero skips the loop and still returns true.
                 int sessNum = 0;
                 aeSessionEnum.GetCount(out sessNum);
-
-                string parentName = Process.GetCurrentProcess().MainModule.ModuleName;
 
                 for (int i = 0; i < sessNum; ++i)
                 {
@@ -207,8 +204,6 @@ namespace VoiceAssistantModel
                 int sessNum = 0;
                 aeSessionEnum.GetCount(out sessNum);
 
-                string parentName = Process.GetCurrentProcess().MainModule.ModuleName;
-
                 for (int i = 0; i < sessNum; ++i)
                 {
                     IAudioSessionControl aeSessCon = null;
@@ -258,9 +253,7 @@ namespace VoiceAssistantModel
             }
             catch (Exception ex)
             {
-                // The logged method name stays "ChangeAppMasterVolume" even though the failure is
-                // in MuteAllVolume.
-                Logger.Instance.Warn("CoreAudioWrapper", "ChangeAppMasterVolume", "Exception {0}", ex.Message);
+                Logger.Instance.Warn("CoreAudioWrapper", "MuteAllVolume", "Exception {0}", ex.Message);
             }
             return false;
         }
@@ -343,7 +336,7 @@ namespace VoiceAssistantModel
             else if (level < 0)
                 level = 0;
 
-            endPointVolume.SetMasterVolumeLevelScalar(((float)level) / 100.0f, Guid.Empty);
+            endPointVolume.SetMasterVolumeLevelScalar(level / 100.0f, Guid.Empty);
             Marshal.ReleaseComObject(endPointVolume);
         }
 
@@ -375,7 +368,7 @@ namespace VoiceAssistantModel
             else if (level < 0)
                 level = 0;
 
-            endPointVolume.SetMasterVolumeLevelScalar(((float)level) / 100.0f, Guid.Empty);
+            endPointVolume.SetMasterVolumeLevelScalar(level / 100.0f, Guid.Empty);
             Marshal.ReleaseComObject(endPointVolume);
         }
 
@@ -491,16 +484,15 @@ namespace VoiceAssistantModel
         {
             // get the default capture (multimedia) device
             IMMDeviceEnumerator deviceEnumerator = (IMMDeviceEnumerator)(new MMDeviceEnumerator());
-            IMMDevice speakers;
-            // Despite the variable name, this is the default capture device, the microphone.
-            deviceEnumerator.GetDefaultAudioEndpoint(EDataFlow.eCapture, ERole.eMultimedia, out speakers);
+            IMMDevice microphone;
+            deviceEnumerator.GetDefaultAudioEndpoint(EDataFlow.eCapture, ERole.eMultimedia, out microphone);
 
             Guid IID_IAudioEndpointVolume = typeof(IAudioEndpointVolume).GUID;
             object o;
-            speakers.Activate(ref IID_IAudioEndpointVolume, 1, IntPtr.Zero, out o);
+            microphone.Activate(ref IID_IAudioEndpointVolume, 1, IntPtr.Zero, out o);
             IAudioEndpointVolume epv = (IAudioEndpointVolume)o;
 
-            Marshal.ReleaseComObject(speakers);
+            Marshal.ReleaseComObject(microphone);
             Marshal.ReleaseComObject(deviceEnumerator);
             return epv;
         }
