@@ -155,7 +155,6 @@ namespace VoiceAssistantModel
         {
             var version = Assembly.GetExecutingAssembly().GetName().Version;
             _label = version.Major * 1000000 + version.Minor * 1000 + version.Build;
-            int hresult;
             EVVIRIO_CONFIG config = new EVVIRIO_CONFIG()
             {
                 AppToken = @"YOUR_APP_TOKEN",
@@ -168,11 +167,11 @@ namespace VoiceAssistantModel
             };
             // The unmanaged copy of the config lives only for the initialize2 call and is freed
             // right after, so the native side must copy what it keeps.
-            IntPtr ptrConf = (IntPtr)Marshal.AllocHGlobal(Marshal.SizeOf(typeof(EVVIRIO_CONFIG)));
+            IntPtr ptrConf = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(EVVIRIO_CONFIG)));
             Marshal.StructureToPtr(config, ptrConf, false);
 
             // The returned code is not checked; uploads are gated only by IsEnable.
-            hresult = EvvirioWapper.initialize2(IntPtr.Zero, ptrConf);
+            EvvirioWapper.initialize2(IntPtr.Zero, ptrConf);
             Marshal.DestroyStructure(ptrConf, typeof(EVVIRIO_CONFIG));
             Marshal.FreeHGlobal(ptrConf);
 
@@ -209,10 +208,8 @@ namespace VoiceAssistantModel
             for (int i = 0; i < count; i++)
             {
                 // BSTRs allocated here are freed after the call, with the pair array.
-                IntPtr key = Marshal.StringToBSTR(listParams[i].Item1);
-                IntPtr value = Marshal.StringToBSTR(listParams[i].Item2);
-                pair[i].Key = key;
-                pair[i].Value = value;
+                pair[i].Key = Marshal.StringToBSTR(listParams[i].Item1);
+                pair[i].Value = Marshal.StringToBSTR(listParams[i].Item2);
             }
 
             // Pairs are copied into one contiguous unmanaged block because the native function
@@ -265,8 +262,7 @@ namespace VoiceAssistantModel
             }
 
             IntPtr pPair = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ParamPair)));
-            IntPtr p = new IntPtr(pPair.ToInt64());
-            Marshal.StructureToPtr(pair, p, true);
+            Marshal.StructureToPtr(pair, pPair, true);
 
             var ret = EvvirioWapper.TrackEvent2(sCategory, sAction, "version", _label, 1, pPair);
             Marshal.FreeHGlobal(pPair);
@@ -291,10 +287,8 @@ namespace VoiceAssistantModel
             ParamPair[] pair = new ParamPair[count];
             for (int i = 0; i < count; i++)
             {
-                IntPtr key = Marshal.StringToBSTR(listParams[i].Item1);
-                IntPtr value = Marshal.StringToBSTR(listParams[i].Item2);
-                pair[i].Key = key;
-                pair[i].Value = value;
+                pair[i].Key = Marshal.StringToBSTR(listParams[i].Item1);
+                pair[i].Value = Marshal.StringToBSTR(listParams[i].Item2);
             }
 
             IntPtr pPair = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ParamPair)) * (count));
@@ -351,7 +345,7 @@ namespace VoiceAssistantModel
                     key.Close();
                 }
 
-                Logger.Instance.Info(GetType().Name, "RefreshUploadSwitch", String.Format("get participation key return {0}, IsEnable {1}", participate, IsEnable));
+                Logger.Instance.Info(GetType().Name, "RefreshBigDataStatus", String.Format("get participation key return {0}, IsEnable {1}", participate, IsEnable));
             }
             catch (Exception ex)
             {
