@@ -215,10 +215,10 @@ namespace VoiceAssistantModel
                         }
                     });
 
-                    byte type = 0;
+                    byte type = (byte)PackageType.Request;
                     if(encrypt)
                     {
-                        type = 2;
+                        type = (byte)PackageType.RequestEncrypt;
                     }
 
                     byte[] writeData = ChannelPackage.PackageBuffer(type, serial, writeBuffer, writeBuffer.Length);
@@ -256,10 +256,10 @@ namespace VoiceAssistantModel
                         serialNum = PushCallback(callback);
                     }
 
-                    byte type = 0;
+                    byte type = (byte)PackageType.Request;
                     if (encrypt)
                     {
-                        type = 2;
+                        type = (byte)PackageType.RequestEncrypt;
                     }
 
                     byte[] writeData = ChannelPackage.PackageBuffer(type, serialNum, writeBuffer, writeBuffer.Length);
@@ -288,10 +288,10 @@ namespace VoiceAssistantModel
                 {
                     byte[] writeBuffer = System.Text.Encoding.UTF8.GetBytes(message);
 
-                    byte type = 1;
+                    byte type = (byte)PackageType.Response;
                     if (encrypt)
                     {
-                        type = 3;
+                        type = (byte)PackageType.ResponseEncrypt;
                     }
 
                     byte[] writeData = ChannelPackage.PackageBuffer(type, serialnum, writeBuffer, writeBuffer.Length);

@@ -12,7 +12,7 @@ namespace VoiceAssistantModel
         
         public static byte[] PackageBuffer(byte type, ushort serialnum, byte[] content, int length)
         {
-            if (type == 2 || type == 3)
+            if (type == (byte)PackageType.RequestEncrypt || type == (byte)PackageType.ResponseEncrypt)
             {
                 content = EncryptHelper.Instance.Encrypt(content, length);
             }
@@ -54,7 +54,7 @@ namespace VoiceAssistantModel
             byte[] content = new byte[hdr.contentLength];
             Buffer.BlockCopy(buffer, HeaderSize, content, 0, hdr.contentLength);
 
-            if (hdr.type == 2 || hdr.type == 3)
+            if (hdr.type == (byte)PackageType.RequestEncrypt || hdr.type == (byte)PackageType.ResponseEncrypt)
             {
                 content = EncryptHelper.Instance.Decrypt(content);
             }
@@ -81,7 +81,7 @@ namespace VoiceAssistantModel
             byte[] content = new byte[hdr.contentLength];
             Buffer.BlockCopy(buffer, HeaderSize, content, 0, hdr.contentLength);
 
-            if (hdr.type == 2 || hdr.type == 3)
+            if (hdr.type == (byte)PackageType.RequestEncrypt || hdr.type == (byte)PackageType.ResponseEncrypt)
             {
                 content = EncryptHelper.Instance.Decrypt(content);
             }
