@@ -30,7 +30,7 @@ namespace VoiceAssistantModel.Views
         /// Gap in device-independent units kept between this window and the element it is placed
         /// next to.
         /// </summary>
-        private double _gad = 10;
+        private double _gap = 10;
 
         public SettingWindow()
         {
@@ -198,15 +198,15 @@ namespace VoiceAssistantModel.Views
                     this.Left = _ownerLeft + _ownerSize.Width / 2 + 20 - this.Width / 2;
                 }
 
-                // Goes below the ball with a _gad gap, or above it when there is not enough room
+                // Goes below the ball with a _gap margin, or above it when there is not enough room
                 // below.
-                if (_ownerTop + _ownerSize.Height + this.Height + _gad > SystemParameters.WorkArea.Height)
+                if (_ownerTop + _ownerSize.Height + this.Height + _gap > SystemParameters.WorkArea.Height)
                 {
-                    this.Top = _ownerTop - this.Height - _gad;
+                    this.Top = _ownerTop - this.Height - _gap;
                 }
                 else
                 {
-                    this.Top = _ownerTop + _ownerSize.Height + _gad;
+                    this.Top = _ownerTop + _ownerSize.Height + _gap;
                 }
 
             }
@@ -221,7 +221,7 @@ namespace VoiceAssistantModel.Views
                     // Prefers the panel's right side. If that overflows, the window goes on the
                     // left with a fixed 10-unit gap, and the final clamps keep the window from
                     // going negative.
-                    double tmpLeft = _ownerLeft + _ownerSize.Width + _gad;
+                    double tmpLeft = _ownerLeft + _ownerSize.Width + _gap;
                     if (tmpLeft + this.Width > SystemParameters.WorkArea.Width)
                     {
                         this.Left = _ownerLeft - this.Width - 10;
@@ -267,9 +267,9 @@ namespace VoiceAssistantModel.Views
         /// pixels to device-independent units, while the size is used as given, minus 35 units per
         /// side. Example: at 144 DPI, a left of 300 becomes 200.
         /// </summary>
-        public void SetWindowPostion1()
+        public void SetWindowPositionFromPixels()
         {
-            Logger.Instance.Info("SettingWindow", "SetWindowPostion", "Begin");
+            Logger.Instance.Info("SettingWindow", "SetWindowPositionFromPixels", "Begin");
             try
             {
                 double ownerLeft = MonitorDPIManager.GetDPIValue(_ownerLeft);
@@ -309,14 +309,14 @@ namespace VoiceAssistantModel.Views
             }
             catch (Exception ex)
             {
-                Logger.Instance.Error("SettingWindow", "SetWindowPostion", "Failed for {0}", ex.Message);
+                Logger.Instance.Error("SettingWindow", "SetWindowPositionFromPixels", "Failed for {0}", ex.Message);
             }
 
-            Logger.Instance.Info("SettingWindow", "SetWindowPostion", "End");
+            Logger.Instance.Info("SettingWindow", "SetWindowPositionFromPixels", "End");
         }
 
         /// <summary>
-        /// Only stores values; call this before SetWindowPostion1, which reads them.
+        /// Only stores values; call this before SetWindowPositionFromPixels, which reads them.
         /// </summary>
         public void SetBallPosition(double ownerLeft, double ownerTop, Size ownerSize)
         {
