@@ -293,11 +293,6 @@ namespace VoiceAssistantModel.ViewModel.Setting
                 {
                     JObject jsonObject = JObject.Parse(content);
                     JToken currentSpeaker = jsonObject["currentspeaker"];
-                    JToken currentSpeed = jsonObject["currentspeed"];
-                    JToken currentTrigger = jsonObject["currenttrigger"];
-                    JToken speakers = jsonObject["speakers"];
-                    JToken speeds = jsonObject["speeds"];
-                    JToken triggers = jsonObject["triggers"];
 
                     // A missing wakeonvoice or multiroundvoice field is taken as on; a present
                     // value must be text that Convert.ToBoolean accepts, such as "True" or
@@ -370,7 +365,6 @@ namespace VoiceAssistantModel.ViewModel.Setting
                 {
                     JObject jsonObject = JObject.Parse(content);
                     JToken currentSpeaker = jsonObject["currentspeaker"];
-                    JToken currentSpeed = jsonObject["currentspeed"];
                     JToken currentTrigger = jsonObject["currenttrigger"];
                     JToken speakers = jsonObject["speakers"];
                     JToken triggers = jsonObject["triggers"];
@@ -453,7 +447,6 @@ namespace VoiceAssistantModel.ViewModel.Setting
                         IsMultiTrigers = false;
                     }
 
-                    JToken speeds = jsonObject["speeds"];
                     IsWakeUpByVoiceOn = jsonObject["wakeonvoice"] == null ? true : Convert.ToBoolean(jsonObject["wakeonvoice"]?.ToString());
                     IsMultiTalkOn = jsonObject["multiroundvoice"] == null ? true : Convert.ToBoolean(jsonObject["multiroundvoice"]?.ToString());
                     if (jsonObject["wakeuponlockscreen"] != null)
@@ -474,8 +467,7 @@ namespace VoiceAssistantModel.ViewModel.Setting
                 }
             }));
 
-            // This line logs the end of OnQueryResult.
-            Logger.Instance.Info("SettingViewModel", "SendQueryRequest", "End");
+            Logger.Instance.Info("SettingViewModel", "OnQueryResult", "End");
         }
 
         /// <summary>
@@ -514,13 +506,13 @@ namespace VoiceAssistantModel.ViewModel.Setting
                         // If setValue is not a Trigger, or is a Speaker for the speaker case, the
                         // cast gives null. The log call then throws, and the request is not sent.
                         Trigger trigger = setValue as Trigger;
-                        Logger.Instance.Info($"SettingViewModel", "SendSetRequest", "trigger is {0}, and current speaker is {1}", trigger.name, CurrentTrigger.name);
+                        Logger.Instance.Info("SettingViewModel", "SendSetRequest", "trigger is {0}, and current speaker is {1}", trigger.name, CurrentTrigger.name);
                         // 设置触发词,{"msg":"setting","command":"set","target":"triggerword", "content": {"triggerword":{"name":"你好星语","id":"2","param":"模型关键词"}}}
                         setRequest = $"{{\"msg\":\"setting\",\"command\":\"set\",\"target\":\"triggerword\", \"content\": {{\"triggerword\":{{\"name\":\"{trigger.name}\",\"id\":\"{trigger.id}\",\"param\":\"{trigger.param}\"}}}}}}";
                         break;
                     case SettingItems.Speaker:
                         Speaker speaker = setValue as Speaker;
-                        Logger.Instance.Info($"SettingViewModel", "SendSetRequest", "speaker is {0}, and current speaker is {1}", speaker.name, CurrentSpeaker.name);
+                        Logger.Instance.Info("SettingViewModel", "SendSetRequest", "speaker is {0}, and current speaker is {1}", speaker.name, CurrentSpeaker.name);
                         // 设置发音人,{"msg":"setting","command":"set","target":"speaker", "content": {"speaker":{"name":"小雅", "id":"010"}}}
                         setRequest = $"{{\"msg\":\"setting\",\"command\":\"set\",\"target\":\"speaker\", \"content\": {{\"speaker\":{{\"name\":\"{speaker.name}\",\"id\":\"{speaker.id}\"}}}}}}";
                         break;
