@@ -15,10 +15,8 @@ namespace VoiceAssistantModel
             using (Graphics g = Graphics.FromHwnd(System.IntPtr.Zero))
             {
                 // 96 DPI is the 100% scale baseline, so 144 DPI gives 1.5. Only the horizontal
-                // factor is used; the Y value is computed and ignored.
-                float dpiX = g.DpiX / 96;
-                float dpiY = g.DpiY / 96;
-                dpiValue = dpiX;
+                // factor is used.
+                dpiValue = g.DpiX / 96;
             }
             return originalValue * dpiValue;
 
@@ -34,9 +32,7 @@ namespace VoiceAssistantModel
 
             using (Graphics g = Graphics.FromHwnd(System.IntPtr.Zero))
             {
-                float dpiX = g.DpiX / 96;
-                float dpiY = g.DpiY / 96;
-                dpiValue = dpiX;
+                dpiValue = g.DpiX / 96;
             }
 
             return originalValue / dpiValue;
