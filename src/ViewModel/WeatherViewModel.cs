@@ -220,7 +220,7 @@ namespace VoiceAssistantModel.ViewModel
                 {
                     list.Add(child);
                 }
-                var list1 = new List<WeatherData>();
+                var followingDays = new List<WeatherData>();
 
                 // Days before the queried date are skipped; only days after the match go into the
                 // forecast list.
@@ -228,11 +228,11 @@ namespace VoiceAssistantModel.ViewModel
                 foreach (var item in list)
                 {
                     var dateString = item["date"] == null ? (DateTime.Now.ToString()) : (item["date"].ToString());
-                    DateTime dateTime1 = DateTime.Now;
-                    // An unparseable date leaves dateTime1 at DateTime.MinValue, so that day never
-                    // matches the query.
-                    DateTime.TryParse(dateString, out dateTime1);
-                    dateString = dateTime1.ToString("MM月dd日  dddd");
+                    DateTime forecastDate = DateTime.Now;
+                    // An unparseable date leaves forecastDate at DateTime.MinValue, so that day
+                    // never matches the query.
+                    DateTime.TryParse(dateString, out forecastDate);
+                    dateString = forecastDate.ToString("MM月dd日  dddd");
                     // Plain string comparison of the formatted text, so both sides must share the
                     // same format and current culture.
                     if (QueryForDate.Equals(dateString))
@@ -255,24 +255,24 @@ namespace VoiceAssistantModel.ViewModel
                         weatherData.Wind_Direction_Night = item["wind_direction_night"] == null ? "" : item["wind_direction_night"].ToString();
                         weatherData.Wind_Night = item["wind_night"] == null ? "" : item["wind_night"].ToString();
                         weatherData.Weather_Night = item["weather_night"] == null ? "" : item["weather_night"].ToString();
-                        DateTime dateTime2 = DateTime.Now;
+                        DateTime weekDayDate = DateTime.Now;
                         // dateString here is already the reformatted "MM月dd日  dddd" text, not the
                         // raw value from the reply.
-                        if (DateTime.TryParse(dateString, out dateTime2))
+                        if (DateTime.TryParse(dateString, out weekDayDate))
                         {
-                            weatherData.WeekDay = dateTime2.ToString("dddd");
+                            weatherData.WeekDay = weekDayDate.ToString("dddd");
                         }
                         weatherData.PhenomenonImageUrl = GetPhenomenonImage(weatherData.Weather);
-                        list1.Add(weatherData);
+                        followingDays.Add(weatherData);
                         // At most two following days are kept.
-                        if (list1.Count >= 2)
+                        if (followingDays.Count >= 2)
                             break;
                     }
                 }
 
                 // If the queried date is not in the forecast, CurrentTemGet stays false and this
                 // list is empty.
-                WeatherForecast = new ObservableCollection<WeatherData>(list1);
+                WeatherForecast = new ObservableCollection<WeatherData>(followingDays);
 
                 // The separator is hidden when no following days are shown.
                 if (WeatherForecast.Count <= 0)
