@@ -471,14 +471,14 @@ namespace VoiceAssistantModel.Views
                 // The first path is tried first; the second is used only when the first key does
                 // not exist. Both are opened writable.
                 string subkey = @"SOFTWARE\Evritra\VoiceService";
-                RegistryKey keyhklm = Microsoft.Win32.Registry.CurrentUser;
+                RegistryKey currentUser = Microsoft.Win32.Registry.CurrentUser;
 
-                RegistryKey software = keyhklm.OpenSubKey(subkey, true);
+                RegistryKey software = currentUser.OpenSubKey(subkey, true);
 
                 if (software == null)
                 {
                     subkey = @"SOFTWARE\Evritra\PCManager\VoiceService";
-                    software = keyhklm.OpenSubKey(subkey, true);
+                    software = currentUser.OpenSubKey(subkey, true);
                 }
 
                 // The value is read only when the name exists, so a missing name yields the empty
