@@ -181,15 +181,15 @@ namespace VoiceAssistantModel
         {
             Logger.Instance.Info("NativeHelper", "GetIsLvaInstalled", "Begin");
             //for new lva
-            string kernelName = "HKEY_LOCAL_MACHINE";
+            string rootKeyName = "HKEY_LOCAL_MACHINE";
             string subKeyName = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{48965890-800B-4F49-B999-73CB55D82936}";
             string lvaVersionKeyName = "DisplayVersion";
 
-            string lvaVersion = NativeHelper.Get64BitRegistryKey(kernelName, subKeyName, lvaVersionKeyName);
+            string lvaVersion = NativeHelper.Get64BitRegistryKey(rootKeyName, subKeyName, lvaVersionKeyName);
             if (string.IsNullOrEmpty(lvaVersion))
             {
                 subKeyName = "SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{48965890-800B-4F49-B999-73CB55D82936}";
-                lvaVersion = NativeHelper.Get64BitRegistryKey(kernelName, subKeyName, lvaVersionKeyName);
+                lvaVersion = NativeHelper.Get64BitRegistryKey(rootKeyName, subKeyName, lvaVersionKeyName);
             }
 
             Logger.Instance.Info("NativeHelper", "GetIsLvaInstalled", "End and old lvaversion is {0}", lvaVersion);
@@ -200,11 +200,11 @@ namespace VoiceAssistantModel
                 subKeyName = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{0B92714E-6787-4F99-8D76-ED32DB656D67}";
                 lvaVersionKeyName = "DisplayVersion";
 
-                lvaVersion = NativeHelper.Get64BitRegistryKey(kernelName, subKeyName, lvaVersionKeyName);
+                lvaVersion = NativeHelper.Get64BitRegistryKey(rootKeyName, subKeyName, lvaVersionKeyName);
                 if (string.IsNullOrEmpty(lvaVersion))
                 {
                     subKeyName = "SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{0B92714E-6787-4F99-8D76-ED32DB656D67}";
-                    lvaVersion = NativeHelper.Get64BitRegistryKey(kernelName, subKeyName, lvaVersionKeyName);
+                    lvaVersion = NativeHelper.Get64BitRegistryKey(rootKeyName, subKeyName, lvaVersionKeyName);
                 }
 
 
