@@ -149,7 +149,7 @@ namespace VoiceAssistantModel
                     };
                     // The Init return code is not checked; a failure here shows up only through
                     // later calls or their exceptions.
-                    EvritraIDManager.Init("pcassistant.example", this.LoginCallback, this.LogoutCallback);
+                    EvritraIDManager.Init(REALM, this.LoginCallback, this.LogoutCallback);
                     this.InitEvritraID(null);
                 }
                 catch (Exception ex)
@@ -267,7 +267,7 @@ namespace VoiceAssistantModel
         /// </summary>
         public int LoginByGroup(IntPtr parentWindow, LOGIN_CALLBACK callback)
         {
-            return EvritraIDManager.LoginByGroup("pcassistant.example", parentWindow, this.LoginCallback, IntPtr.Zero);
+            return EvritraIDManager.LoginByGroup(REALM, parentWindow, this.LoginCallback, IntPtr.Zero);
         }
 
         /// <summary>
@@ -301,7 +301,7 @@ namespace VoiceAssistantModel
             // already at that address, but the memory from AllocHGlobal has just been allocated
             // and holds no earlier structure.
             Marshal.StructureToPtr(loginOptions_SDK, intPtr, true);
-            int result = EvritraIDManager.LoginByGroup("pcassistant.example", parentWindow, this.LoginCallback, intPtr);
+            int result = EvritraIDManager.LoginByGroup(REALM, parentWindow, this.LoginCallback, intPtr);
             Marshal.FreeHGlobal(intPtr);
             foreach (IntPtr bstr in new IntPtr[] { loginOptions_SDK.CustomPhotoFullPath, loginOptions_SDK.LoginTxt, loginOptions_SDK.RealmImg,
                 loginOptions_SDK.MainColor, loginOptions_SDK.Hideqq, loginOptions_SDK.Hidesina, loginOptions_SDK.UserType,
@@ -318,7 +318,7 @@ namespace VoiceAssistantModel
             {
                 // The flag is passed as false; the token is read as an ANSI string from memory
                 // owned by the library. On an exception an empty string is returned.
-                return Marshal.PtrToStringAnsi(EvritraIDManager.getSTByGroup2("pcassistant.example", false, "pcassistant.example"));
+                return Marshal.PtrToStringAnsi(EvritraIDManager.getSTByGroup2(REALM, false, GroupName));
             }
             catch (Exception ex)
             {
@@ -329,17 +329,17 @@ namespace VoiceAssistantModel
 
         public int LogOutByGroup(LOGOUT_CALLBACK listener)
         {
-            return EvritraIDManager.LogoutByGroup("pcassistant.example", listener);
+            return EvritraIDManager.LogoutByGroup(REALM, listener);
         }
 
         private string GetUserNameByGroup()
         {
-            return Marshal.PtrToStringAnsi(EvritraIDManager.GetLsfUserNameByGroup("pcassistant.example"));
+            return Marshal.PtrToStringAnsi(EvritraIDManager.GetLsfUserNameByGroup(REALM));
         }
 
         private string GetUserIdByGroup()
         {
-            return Marshal.PtrToStringAnsi(EvritraIDManager.GetLsfUserIdByGroup("pcassistant.example"));
+            return Marshal.PtrToStringAnsi(EvritraIDManager.GetLsfUserIdByGroup(REALM));
         }
 
         /// <summary>
@@ -354,7 +354,7 @@ namespace VoiceAssistantModel
             {
                 Thread thread = new Thread(delegate()
                 {
-                    int status = EvritraIDManager.GetLoginStatusByGroup("pcassistant.example");
+                    int status = EvritraIDManager.GetLoginStatusByGroup(REALM);
                     // A status other than 0 or 1 leaves LoginStatus and the user details as they
                     // were.
                     if (status == EvritraIDManager.User_Offline)
