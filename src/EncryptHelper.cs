@@ -103,7 +103,7 @@ namespace VoiceAssistantModel
                     return decryptBytes;
                 }
             }
-            catch (Exception ee)
+            catch (Exception)
             {
             }
 
