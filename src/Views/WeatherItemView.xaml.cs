@@ -8,8 +8,7 @@ namespace VoiceAssistantModel.Views
     public partial class WeatherItemView : UserControl
     {
         /// <summary>
-        /// The markup holds a single centred TextBlock named weekday, and this class adds no logic
-        /// of its own.
+        /// The markup shows one forecast day, and this class adds no logic of its own.
         /// </summary>
         public WeatherItemView()
         {
